@@ -1,0 +1,12 @@
+namespace tesla_windows_service.TeslaApi
+{
+    class Machine
+    {
+        public int id { get; set; }
+
+        public Machine()
+        {
+            
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace tesla_windows_service.TeslaApi
+{
+    class State
+    {
+        public string state { get; set; }
+
+        public State()
+        {
+        }
+    }
+}

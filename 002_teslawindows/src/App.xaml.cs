@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace tesla_windows
+{
+    public partial class App : Application
+    {
+    }
+}
