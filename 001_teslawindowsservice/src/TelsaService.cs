@@ -19,14 +19,18 @@ namespace tesla_windows_service
             tesla = new Tesla();
             this.CanStop = true;
 
-            FieldInfo acceptedCommandsFieldInfo = typeof(System.ServiceProcess.ServiceBase).GetField(
-           "acceptedCommands", BindingFlags.Instance | BindingFlags.NonPublic);
-            if (acceptedCommandsFieldInfo == null) throw
-               new ApplicationException("acceptedCommands field not found");
+            // Mono's ServiceBase has no such field, and mono-service never sends pre-shutdown.
+            if (Type.GetType("Mono.Runtime") == null)
+            {
+                FieldInfo acceptedCommandsFieldInfo = typeof(System.ServiceProcess.ServiceBase).GetField(
+               "acceptedCommands", BindingFlags.Instance | BindingFlags.NonPublic);
+                if (acceptedCommandsFieldInfo == null) throw
+                   new ApplicationException("acceptedCommands field not found");
 
-            int value = (int)acceptedCommandsFieldInfo.GetValue(this);
+                int value = (int)acceptedCommandsFieldInfo.GetValue(this);
 
-            acceptedCommandsFieldInfo.SetValue(this, value | SERVICE_ACCEPT_PRESHUTDOWN);
+                acceptedCommandsFieldInfo.SetValue(this, value | SERVICE_ACCEPT_PRESHUTDOWN);
+            }
         }
 
         public void OnDebug()

@@ -26,6 +26,12 @@ namespace tesla_windows_service.TeslaApi
                 default:
                     break;
             }
+
+            string apiUrl = ConfigurationManager.AppSettings["teslaApiUrl"];
+            if (!string.IsNullOrEmpty(apiUrl))
+            {
+                BaseUrl = apiUrl;
+            }
         }
 
         public T Execute<T>(RestRequest request) where T : new()
