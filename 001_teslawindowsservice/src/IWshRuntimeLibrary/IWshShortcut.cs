@@ -9,6 +9,8 @@ namespace IWshRuntimeLibrary
     [ComImport]
     [DefaultMember("FullName")]
     [Guid("f935dc23-1cf0-11d0-adb9-00c04fd58a0b")]
+    // Only some of the shortcut's members are declared, so they are called through IDispatch by DispId.
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [TypeIdentifier]
     public interface IWshShortcut
     {
