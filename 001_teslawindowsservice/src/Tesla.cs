@@ -388,6 +388,8 @@ namespace tesla_windows_service
             System.IO.File.Delete(fullLinkPath);
 
             Type t = Type.GetTypeFromCLSID(new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8")); //Windows Script Host Shell Object
+            // Mono has no COM, and there creating the object aborts the runtime instead of throwing.
+            if (Type.GetType("Mono.Runtime") != null) throw new PlatformNotSupportedException();
             WshShell shell = (WshShell)Activator.CreateInstance(t);
             IWshShortcut lnk = shell.CreateShortcut(fullLinkPath) as IWshShortcut;
             lnk.Arguments = "";
