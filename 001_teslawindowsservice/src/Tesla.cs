@@ -374,7 +374,11 @@ namespace tesla_windows_service
             TeslaApi.Log log = new TeslaApi.Log();
             log.code = code;
             log.extra = extra;
-            api.SetLog(log, machine.id);
+            // Until the state call has given the machine its id there is nowhere to log to.
+            if (machine != null)
+            {
+                api.SetLog(log, machine.id);
+            }
         }
 
         private void createShortcut()

@@ -57,9 +57,9 @@ namespace TeslaService.Tests
             lock (prompts) return prompts.Skip(mark).Contains(message);
         }
 
-        public static void Call(TelsaService service, string method, params object[] args)
+        public static void Call(object target, string method, params object[] args)
         {
-            typeof(TelsaService).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, args);
+            target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, args);
         }
 
         public static bool Eventually(Func<bool> condition)

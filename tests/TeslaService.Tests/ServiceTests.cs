@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using tesla_windows_service;
@@ -74,6 +75,13 @@ namespace TeslaService.Tests
             Assert.Equal(200, Get("127.0.0.1", "/shutdown"));
             Assert.True(Eventually(() => OrdersRun() == "/s /f /d p:0:0 /t 0\n"));
             Assert.Equal(1, service.Reported(mark, "/logs {\"code\":\"shutdown\",\"extra\":\"OK\"}"));
+        }
+
+        [Fact]
+        public void OrderBeforeTheStartReportGaveTheMachineRunsTheCommand()
+        {
+            Call(typeof(TelsaService).GetField("tesla", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(new TelsaService()), "ActionRestart");
+            Assert.True(Eventually(() => OrdersRun() == "/r /f /d p:0:0 /t 0\n"));
         }
 
         [Theory]
