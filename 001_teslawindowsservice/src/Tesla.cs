@@ -13,6 +13,7 @@ using XDMessaging;
 using System.Diagnostics;
 using System.Configuration;
 using System.Threading;
+using System.Runtime.CompilerServices;
 
 namespace tesla_windows_service
 {
@@ -266,6 +267,7 @@ namespace tesla_windows_service
             return split.Where(w => w != split[0]).ToArray();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         protected void ActionRestart()
         {
             Trace.WriteLine("[TESLA] ActionRestart");
@@ -302,6 +304,7 @@ namespace tesla_windows_service
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         protected void ActionShutdown()
         {
             Trace.WriteLine("[TESLA] ActionShutdown");
