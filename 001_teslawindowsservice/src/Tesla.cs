@@ -242,6 +242,7 @@ namespace tesla_windows_service
             startInfo.Arguments = "/C " + command;
             process.StartInfo = startInfo;
             process.Start();
+            process.Close();
         }
 
         protected string[] GetLoggedUsers()
@@ -262,6 +263,7 @@ namespace tesla_windows_service
 
             string output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
+            process.Close();
             string noWhitespaceOutput = output.Replace("     ", "");
             string[] split = noWhitespaceOutput.Split(new string[] { "\r", "\n", "\t" }, StringSplitOptions.RemoveEmptyEntries);
             return split.Where(w => w != split[0]).ToArray();
