@@ -83,6 +83,8 @@ namespace tesla_windows
                     }
                     time = time.Add(TimeSpan.FromSeconds(-1));
                 }, Application.Current.Dispatcher);
+                // This constructor starts the timer: it runs only once a prompt arrives.
+                timer.Stop();
             }
             catch (Exception e)
             {
@@ -152,6 +154,8 @@ namespace tesla_windows
 
             Trace.WriteLine("[TESLA] WPF - Window show");
             Trace.WriteLine("[TESLA] WPF - User: " + WindowsIdentity.GetCurrent().Name);
+            // A prompt minimised earlier would otherwise come back minimised.
+            this.WindowState = WindowState.Normal;
             this.Show();
         }
 
