@@ -50,10 +50,10 @@ namespace tesla_windows
             Console.WriteLine(domainName);
             Console.WriteLine(hostName);
 
-            // The domain suffix is added unless the host name already ends with it. For example,
-            // host "pc1" and domain "corp.local" give "pc1.corp.local".
+            // The domain suffix is added unless there is none or the host name already ends with
+            // it. For example, host "pc1" and domain "corp.local" give "pc1.corp.local".
             domainName = "." + domainName;
-            if (!hostName.EndsWith(domainName))  // if hostname does not already include domain name
+            if (domainName != "." && !hostName.EndsWith(domainName))  // if hostname does not already include domain name
             {
                 hostName += domainName;   // add the domain name part
                 Console.WriteLine(hostName);
