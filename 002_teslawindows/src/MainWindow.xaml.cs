@@ -94,7 +94,7 @@ namespace tesla_windows
                 using (EventLog eventLog = new EventLog("Application"))
                 {
                     eventLog.Source = "TeslaService";
-                    eventLog.WriteEntry(e.Message, EventLogEntryType.Warning, 101, (short)0);
+                    eventLog.WriteEntry(e.Message, EventLogEntryType.Warning, 101, 0);
                 }
             }
 

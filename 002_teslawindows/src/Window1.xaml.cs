@@ -20,7 +20,7 @@ namespace tesla_windows
         {
             this.InitializeComponent();
             this.NameMachine.Content = GetFQDN();
-            this.Username.Content = Environment.UserDomainName.ToString() + "\\" + Environment.UserName.ToString();
+            this.Username.Content = Environment.UserDomainName + "\\" + Environment.UserName;
             this.IP.Content = GetLocalIPAddress();
             this.MAC.Content = GetMacAddress();
             this.Ver.Text = "v" + System.Windows.Forms.Application.ProductVersion;
@@ -91,9 +91,7 @@ namespace tesla_windows
                 }
             }
 
-            macAddress = mac.ToString();
-
-            return macAddress;
+            return mac.ToString();
         }
 
         private void Exit_Button_Click(object sender, RoutedEventArgs e)
