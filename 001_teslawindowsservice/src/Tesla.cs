@@ -390,10 +390,10 @@ namespace tesla_windows_service
         {
             Trace.WriteLine("[TESLA] Create shortcut");
 
-            string commonStartMenuPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory);
+            string commonDesktopPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory);
 
             const string linkName = @"\No Apagar PC (Tesla).lnk";
-            string fullLinkPath = commonStartMenuPath + linkName;
+            string fullLinkPath = commonDesktopPath + linkName;
             System.IO.File.Delete(fullLinkPath);
 
             Type t = Type.GetTypeFromCLSID(new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8")); //Windows Script Host Shell Object
